@@ -79,6 +79,12 @@ public partial class MainWindow : Window
         PageTranslation.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(4, 0, TransitionDuration) { EasingFunction = easing });
     }
 
+    private void OnOwnerAccess(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not ShellViewModel vm) return;
+        new Views.OwnerAccessWindow(vm.IsDemo, vm.IsSupportMode, vm.AccessGateway) { Owner = this }.ShowDialog();
+    }
+
     protected override void OnContentRendered(EventArgs e)
     {
         base.OnContentRendered(e);

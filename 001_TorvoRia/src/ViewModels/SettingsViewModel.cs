@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Security;
 using CommunityToolkit.Mvvm.ComponentModel;

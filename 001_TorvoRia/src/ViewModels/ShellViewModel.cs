@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorvoRia.Core;
