@@ -458,7 +458,8 @@ FROM (
         // ToDictionary needs each folio to appear once among the accounts of this source, or it
         // throws. Accounts cut by the 950 limit are missing here, so their detail rows are read
         // but then skipped by TryGetValue.
-        var porFolio = cuentas.Where(c => folios.Contains((long)c["_folio"])).ToDictionary(c => (long)c["_folio"], c => c);
+        var src = tablaDet == "cheqdet" ? "C" : "T";
+        var porFolio = cuentas.Where(c => (string)c["_src"] == src && folios.Contains((long)c["_folio"])).ToDictionary(c => (long)c["_folio"], c => c);
         var lista = string.Join(",", folios);
         var acum = new Dictionary<long, Dictionary<string, (decimal, long)>>();
         var cortesias = new Dictionary<long, long>();

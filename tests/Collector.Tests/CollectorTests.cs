@@ -140,14 +140,17 @@ public sealed class CollectorTests(StandInFixture standIn) : IClassFixture<Stand
             Cheque(201, noon.AddMinutes(5), "6", 7, 0, 0, 1, 30.5m, "1"),
             Cheque(202, noon, "9", 7, 0, 0, 0, 15m, null),
             Cheque(203, noon, "D", 7, 0, 0, 0, 99m, "2", statusDomicilio: 3));
-        Insert(db, "tempcheqdet", "foliodet,idproducto,cantidad,precio,idcortesia", [104L, "P2", 1m, 12m, null]);
+        // Mismo folio que un cheque de otra serie: cada detalle va a la cuenta de su tabla.
+        Insert(db, "tempcheques", "folio,seriefolio,fecha,pagado,total", [106L, "B", noon, 1, 10m]);
+        Insert(db, "tempcheqdet", "foliodet,idproducto,cantidad,precio,idcortesia", [104L, "P2", 1m, 12m, null], [106L, "P2", 2m, 5m, null]);
 
         var lines = Collect(db);
 
         Assert.Equal(["cuentas", "turnos", "mesas_snapshot", "domicilio_abierto"],
             lines.Select(l => JsonDocument.Parse(l).RootElement.GetProperty("dominio").GetString()));
         var cuentas = Records(lines[0]);
-        Assert.Equal(["100", "101", "104", "105", "106"], cuentas.Select(c => S(c, "folio")));
+        Assert.Equal(["100", "101", "104", "105", "106", "106"], cuentas.Select(c => S(c, "folio")));
+        Assert.Equal(1000, cuentas.Single(c => S(c, "clave_logica") == "sr:1:B:106").GetProperty("partidas")[0].GetProperty("importe_centavos").GetInt64());
         var pagada = cuentas[0];
         Assert.Equal(("pagada", "salon", "Luis", 1000L), (S(pagada, "estado"), S(pagada, "canal"), S(pagada, "mesero"), pagada.GetProperty("cortesias_centavos").GetInt64()));
         Assert.Equal("sr:1:A:100", S(pagada, "clave_logica"));
