@@ -96,6 +96,7 @@ public partial class OwnerAccessWindow : Window
         catch (Exception)
         {
             password = "";
+            waiting = false;
             SetFormEnabled();
             AccessMessage.Text = "No se pudo entregar la solicitud al servicio. Revisa que el servicio LTE esté iniciado.";
         }
@@ -123,6 +124,7 @@ public partial class OwnerAccessWindow : Window
         }
         catch (Exception)
         {
+            waiting = false;
             SetFormEnabled();
             AccessMessage.Text = "No se pudo entregar la elección al servicio. Inténtalo de nuevo.";
         }
