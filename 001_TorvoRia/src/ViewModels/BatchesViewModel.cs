@@ -32,8 +32,8 @@ public sealed partial class BatchesViewModel : ObservableObject
     partial void OnSelectedStatusChanged(string value) => Filter();
     void Filter()
     {
-        Batches = all.Where(row => (string.IsNullOrEmpty(SelectedDomain) || SelectedDomain == "Todos" || row.Domain == SelectedDomain)
-            && (string.IsNullOrEmpty(SelectedStatus) || SelectedStatus == "Todos" || row.Status == SelectedStatus)).ToArray();
+        Batches = all.Where(row => (string.IsNullOrEmpty(SelectedDomain) || SelectedDomain == "Todos" || string.Equals(row.Domain, SelectedDomain, StringComparison.OrdinalIgnoreCase))
+            && (string.IsNullOrEmpty(SelectedStatus) || SelectedStatus == "Todos" || string.Equals(row.Status, SelectedStatus, StringComparison.OrdinalIgnoreCase))).ToArray();
         EmptyMessage = Batches.Count > 0 ? "" : all.Count == 0 ? "Todavía no hay información enviada." : "No hay envíos que coincidan con los filtros elegidos.";
     }
     bool CanSync() => ready;
