@@ -1,6 +1,6 @@
 // STAND-IN DE SQL SERVER PARA PRUEBAS. No es SQL Server: es un programa pequeño que habla
 // la parte de TDS (especificación pública MS-TDS) que Microsoft.Data.SqlClient usa con el
-// colector (002_part) y pasa cada consulta a PostgreSQL con Npgsql. Sin TLS, solo
+// colector (Collector) y pasa cada consulta a PostgreSQL con Npgsql. Sin TLS, solo
 // autenticación SQL (usuario, contraseña y base se entregan a PostgreSQL), lotes SQL y
 // sp_executesql con parámetros NVARCHAR y DATETIME. La única T-SQL que reescribe es
 // SELECT TOP n; ISNULL sale de la función que crea schema.sql.

@@ -77,7 +77,7 @@ public sealed class CollectorTests(StandInFixture standIn) : IClassFixture<Stand
 
     private static (int Code, string[] Lines, string Err) RunWith(string password, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet", [StandInFixture.Built("002_part/src", "collector"), .. args])
+        var info = new ProcessStartInfo("dotnet", [StandInFixture.Built("Collector", "collector"), .. args])
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true
