@@ -85,11 +85,9 @@ internal static class Program
             string domicilio;
             try { domicilio = LeerDomicilio(cn, cap, businessDate); }
             catch (Exception e) { Console.Error.WriteLine("collector: domicilio_abierto fallo: " + e.Message.Split('\n')[0]); domicilio = "[]"; }
-            var sb = new StringBuilder();
             // One JSON object per line, always in the order cuentas, turnos, mesas_snapshot,
             // domicilio_abierto. Mesas and domicilio fall back to [] on error.
-            sb.Append("{\"dominio\":\"cuentas\",\"registros\":").Append(cuentas).Append('}');
-            Console.Out.WriteLine(sb.ToString());
+            Console.Out.WriteLine("{\"dominio\":\"cuentas\",\"registros\":" + cuentas + "}");
             Console.Out.WriteLine("{\"dominio\":\"turnos\",\"registros\":" + turnos + "}");
             Console.Out.WriteLine("{\"dominio\":\"mesas_snapshot\",\"registros\":" + mesas + "}");
             Console.Out.WriteLine("{\"dominio\":\"domicilio_abierto\",\"registros\":" + domicilio + "}");
@@ -179,8 +177,8 @@ internal static class Program
         {
             try
             {
-                using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(
-                    Microsoft.Win32.RegistryHive.LocalMachine, view);
+                using var hklm = RegistryKey.OpenBaseKey(
+                    RegistryHive.LocalMachine, view);
                 using var names = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL");
                 var idInst = names?.GetValue(instance) as string;
                 if (string.IsNullOrEmpty(idInst)) continue;
@@ -273,8 +271,8 @@ internal static class Program
             if (!string.IsNullOrEmpty(clave)) { fuente = "boveda-perfil"; return clave; }
         }
 
-        var veda = CredReadPassword("WeltelorMonitorLte/SoftRestaurant");
-        if (!string.IsNullOrEmpty(veda)) { fuente = "boveda"; return veda; }
+        var boveda = CredReadPassword("WeltelorMonitorLte/SoftRestaurant");
+        if (!string.IsNullOrEmpty(boveda)) { fuente = "boveda"; return boveda; }
 
         var env = Environment.GetEnvironmentVariable("WELTELOR_LTE_SQL_PASSWORD");
         if (!string.IsNullOrEmpty(env)) { fuente = "entorno"; return env; }
