@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Shared by the page fade and rise so both finish together.
     /// </summary>
-    private static readonly System.Windows.Duration TransitionDuration = new(TimeSpan.FromMilliseconds(210));
+    private static readonly Duration TransitionDuration = new(TimeSpan.FromMilliseconds(210));
     private bool animated;
 
     public MainWindow()

@@ -24,7 +24,7 @@ public partial class ControlView : UserControl
     /// Each label's XAML binding is captured once, since it is cleared while ticking and must be
     /// restored afterwards.
     /// </summary>
-    private readonly Dictionary<TextBlock, System.Windows.Data.Binding> originalBindings = new();
+    private readonly Dictionary<TextBlock, Binding> originalBindings = new();
 
     public ControlView()
     {
